@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
 
 namespace LegalDesk.Core;
@@ -14,6 +15,27 @@ namespace LegalDesk.Core;
 internal sealed record RegistrationCredentials(
     string ServerAddress, string Secret,
     string? RegistrationId = null, string Status = "LOCAL_ONLY", string? LicenseKey = null, string? LastVerified = null);
+public sealed record LicenseInfo(bool CanWrite, string Message, DateOnly? Expires, string? Firm, DateOnly? Starts);
+public sealed record RegistrationView(string ServerAddress, string? RegistrationId, string Status, string? LicenseKey, string? LastVerified);
+public sealed record UserAccess(bool Local, bool Lan, bool Vpn);
+public sealed record OwnerPasswordRecovery(string RecoveryId, string Nonce, string PasswordFingerprint, DateTimeOffset ExpiresAt, string Email);
+/// <summary>
+/// A licence file: base64 of the payload JSON and base64 of its 64-byte P-256 signature, the same
+/// envelope VerifyGoogleOwner reads.
+/// </summary>
+internal sealed record LicenseEnvelope(
+    [property: JsonPropertyName("payload")] string Payload,
+    [property: JsonPropertyName("signature")] string Signature);
+/// <summary>
+/// Dates are yyyy-MM-dd. Kind is null for a yearly licence, "trial" or "trial-extension" otherwise.
+/// </summary>
+internal sealed record LicensePayload(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("firm")] string Firm,
+    [property: JsonPropertyName("device")] string Device,
+    [property: JsonPropertyName("starts")] string Starts,
+    [property: JsonPropertyName("expires")] string Expires,
+    [property: JsonPropertyName("kind")] string? Kind);
 public sealed record DeskReminder(string Module, long RecordId, string Kind, string Title, string Detail, string Date);
 public sealed record TrialStatus(string Extension, DateOnly? ExtensionStartsOn);
 public enum DatabaseProvider { SQLite = 0, SqlServer = 1, MySql = 2, PostgreSql = 3 }

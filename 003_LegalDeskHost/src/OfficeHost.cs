@@ -144,7 +144,7 @@ public sealed class OfficeHost : IAsyncDisposable
                     // The host staff member's own session is saved and restored in finally, even
                     // when the action throws.
                     var staff = store.Current;
-                    store.ResumeSession(actor, UserAccessKind.LocalBrowser);
+                    store.ResumeSession(actor, UserAccessKind.Local);
                     try
                     {
                         // The network is classified again on every request, so a policy change
@@ -161,7 +161,7 @@ public sealed class OfficeHost : IAsyncDisposable
                         store.ResumeSession(actor, access.Value);
                         return action();
                     }
-                    finally { store.ResumeSession(staff, UserAccessKind.LocalBrowser); }
+                    finally { store.ResumeSession(staff, UserAccessKind.Local); }
                 });
                 return outcome;
             }
@@ -236,7 +236,7 @@ public sealed class OfficeHost : IAsyncDisposable
                         if (access is null) throw new UnauthorizedAccessException("This network is no longer allowed.");
                         var actor = store.LoginForAccess(input.Username, input.Password, access.Value);
                         return (actor, Revision: store.PasswordRevision(actor.Id));
-                        } finally { store.ResumeSession(staff, UserAccessKind.LocalBrowser); } }))!;
+                        } finally { store.ResumeSession(staff, UserAccessKind.Local); } }))!;
                     throttle.Remove(source);
                     // Thirty-two random bytes give 44 base64 characters. After the padding is
                     // dropped and the URL-safe alphabet is applied, 43 remain. Only the token's
