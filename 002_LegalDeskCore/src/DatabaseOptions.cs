@@ -89,8 +89,8 @@ public sealed record DatabaseOptions(
     }
 
     /// <summary>
-    /// A schema of 0 means the database is empty, and 2 or 3 means it is compatible. Any other
-    /// value throws.
+    /// A schema of 0 means the database is empty, and 2 to 6 means it is compatible, as
+    /// ServerSchema.Inspect accepts. Any other value throws.
     /// </summary>
     public string TestConnection() {
         if (Provider == DatabaseProvider.SQLite) return "SQLite is included; no database server is required.";
@@ -99,7 +99,7 @@ public sealed record DatabaseOptions(
         var schema = ServerSchema.Inspect(connection, Provider);
         return schema switch {
             0 => "Connected to an empty database. Select initialization to create LegalDesk tables.",
-            2 or 3 => $"Connected to an existing LegalDesk database (schema {schema}).",
+            >= 2 and <= 6 => $"Connected to an existing LegalDesk database (schema {schema}).",
             _ => throw new System.IO.InvalidDataException("This database is not a compatible LegalDesk workspace.") };
     }
 }

@@ -85,3 +85,24 @@ internal static class Records
     public static Dictionary<string, string> Client(string name = "Meera Iyer") => new() { ["name"] = name, ["phone"] = "9876543210", ["email"] = "meera@example.in" };
     public static Dictionary<string, string> Case(long clientId, string number = "") => new() { ["number"] = number, ["title"] = "Iyer v. State", ["client_id"] = clientId.ToString(), ["status"] = "Open" };
 }
+
+/// <summary>
+/// Answers HTTP requests in-process, so no test reaches a real server.
+/// </summary>
+internal sealed class StubHandler(Func<HttpRequestMessage, Task<HttpResponseMessage>> answer) : HttpMessageHandler
+{
+    public List<string> Paths { get; } = [];
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        Paths.Add(request.Method + " " + request.RequestUri!.PathAndQuery);
+        return answer(request);
+    }
+    public static HttpResponseMessage Json(object body, System.Net.HttpStatusCode status = System.Net.HttpStatusCode.OK) =>
+        new(status) { Content = System.Net.Http.Json.JsonContent.Create(body) };
+    public static async Task<JsonElement> Body(HttpRequestMessage request) => JsonDocument.Parse(await request.Content!.ReadAsStringAsync()).RootElement.Clone();
+}
+
+internal static class Profiles
+{
+    public static FirmProfile Firm(string email = "owner@example.in") => new("Rao & Associates", "Asha Rao", email, "+91 80 1234 5678", "12 MG Road, Bengaluru", "Bengaluru", "Karnataka", "560001", "IN", ["Civil", "Property"]);
+}
