@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -126,7 +127,7 @@ internal static class BackupTaskRegistration
                 ?? throw new InvalidDataException("Background configuration is unavailable.");
             if (!string.Equals(data, job.Workspace, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Background workspace mismatch.");
             var options = job.Database.Open();
-            if (options.Provider == DatabaseProvider.Sqlite && !File.Exists(Path.Combine(data, "legaldesk.sqlite")))
+            if (options.Provider == DatabaseProvider.SQLite && !File.Exists(Path.Combine(data, "legaldesk.sqlite")))
                 throw new InvalidDataException("Background workspace is missing.");
             using var store = new DeskStore(data, options, job.Device);
             var result = await store.WithScheduledBackupAsync(job.Grant, async authorized =>
@@ -158,3 +159,8 @@ internal static class BackupTaskRegistration
 
     private sealed record Job(string Workspace, string Grant, DatabaseConfiguration Database, string Device);
 }
+
+/// <summary>
+/// Another backup, verification or restore holds this workspace's operation lock.
+/// </summary>
+public sealed class BackupBusyException() : IOException("Another backup or recovery is running for this workspace. Try again when it finishes.");

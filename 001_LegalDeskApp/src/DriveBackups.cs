@@ -92,7 +92,7 @@ public sealed class DriveBackupCoordinator : IDisposable
             var config = settings.Load();
             // Scheduled runs return silently unless the Primary Owner is signed in. BackupNowAsync
             // throws in the same case.
-            if (!config.Enabled || store.Current?.Role != LegalDesk.Core.UserRole.Owner ||
+            if (!config.Enabled || store.Current?.Role != LocalRole.Owner ||
                 store.Current.Username != store.PrimaryOwner?.Email) return;
             // With FrequencyHours = 24, a backup 23 h old skips this tick and one 25 h old runs
             // now.

@@ -316,3 +316,8 @@ public sealed class RecordDialog : Window
         return entries.ToArray();
     });
 }
+
+/// <summary>
+/// A combo box entry: Value is what is stored, Label what the user sees.
+/// </summary>
+public sealed record Choice(string Value, string Label);
