@@ -14,4 +14,5 @@ runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 -c "DO \$\$ BEGIN
   IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'legaldesk_test') THEN
     CREATE ROLE legaldesk_test LOGIN CREATEDB PASSWORD 'legaldesk-test-password';
   END IF; END \$\$;"
-dotnet test LegalDesk.sln
+dotnet build LegalDesk.sln
+dotnet test LegalDesk.sln --no-build
