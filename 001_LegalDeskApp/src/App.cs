@@ -76,12 +76,17 @@ public sealed class App : Application
                 connection = await SessionAsync(client, null, connection);
                 continue;
             }
-            using var store = new DeskStore(Data, connection.Database?.Open() ?? new DatabaseOptions());
+            DeskStore opened;
+            // A saved workspace that cannot open (server down, wrong password, an empty database not
+            // initialized) goes back to its setup, as the first run does; cancelling ends the program.
+            try { opened = new DeskStore(Data, connection.Database?.Open() ?? new DatabaseOptions()); }
+            catch (Exception cause) { MessageBox.Show(cause.Message, "LegalDesk", MessageBoxButton.OK, MessageBoxImage.Error); connection = Choose(connection); continue; }
+            using var store = opened;
             if (store.NeedsSetup)
             {
                 var verification = new GoogleVerificationWindow(store.DeviceCode, Data + ".licensing", allowExisting: true);
                 var verified = verification.ShowDialog() == true;
-                if (verified && verification.Secret.Length == 0)
+                if (verified && verification.Proof.ValueKind == JsonValueKind.Undefined)
                 {
                     // "Connect to an existing firm host": this computer becomes a staff computer.
                     connection = Choose(new DesktopConnection(true));

@@ -39,7 +39,8 @@ public sealed class GoogleVerificationWindow : Window
         panel.Children.Add(new TextBlock { Text = "Internet is required for registration and renewal. Firm records and documents stay on your own host; paid local sign-in works offline until the yearly license expires.", TextWrapping = TextWrapping.Wrap });
         var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 12) }; panel.Children.Add(status);
         var verify = new Button { Content = "Continue with Google", HorizontalAlignment = HorizontalAlignment.Left }; panel.Children.Add(verify);
-        // This closes with true without verifying, so Proof stays default and Secret stays empty.
+        // This closes with true without verifying, so Proof stays default. Secret may still hold a
+        // failed attempt's value.
         if (allowExisting) { var recover = new Button { Content = "Connect to an existing firm host", HorizontalAlignment = HorizontalAlignment.Left }; panel.Children.Add(recover); recover.Click += (_, _) => DialogResult = true; }
         verify.Click += async (_, _) => {
             verify.IsEnabled = false; status.Text = "Opening secure Google verification in your browser…";

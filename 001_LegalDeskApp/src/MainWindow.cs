@@ -362,7 +362,7 @@ public sealed class MainWindow : Window
         heading("Workspace setup");
         Action(stack, "Change workspace setup", () =>
         {
-            var window = new ConnectionWindow(connection) { Owner = this };
+            var window = new ConnectionWindow(connection with { InitialPolicy = host.GetAccessPolicy() }) { Owner = this };
             if (window.ShowDialog() != true || window.Selection is null) return;
             NewConnection = window.Selection;
             Close();
