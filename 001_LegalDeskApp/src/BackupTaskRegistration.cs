@@ -39,7 +39,7 @@ internal static class BackupTaskRegistration
         var repetition = Node("Repetition", new[] { Node("Interval", "PT15M"), Node("Duration", "P1D"), Node("StopAtDurationEnd", "false") });
         var document = Node("Task", new object[] { new XAttribute("version", "1.2"),
             Node("RegistrationInfo", Node("Description", "Owner-authorized encrypted LegalDesk Drive backups. Checks the saved schedule every 15 minutes while this Windows user is signed in.")),
-            Node("Triggers", new[] { Node("CalendarTrigger", new[] { repetition, Node("StartBoundary", DateTime.Today.ToString("yyyy-MM-dd'T'HH:mm:ss")), Node("Enabled", "true"), Node("ScheduleByDay", Node("DaysInterval", 1)) }),
+            Node("Triggers", new[] { Node("CalendarTrigger", new[] { repetition, Node("StartBoundary", DateTime.Today.ToString("yyyy-MM-dd'T'HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)), Node("Enabled", "true"), Node("ScheduleByDay", Node("DaysInterval", 1)) }),
                 Node("LogonTrigger", new[] { Node("Enabled", "true"), Node("UserId", sid) }) }),
             Node("Principals", new XElement(ns + "Principal", new XAttribute("id", "Owner"), Node("UserId", sid), Node("LogonType", "InteractiveToken"), Node("RunLevel", "LeastPrivilege"))),
             Node("Settings", new[] { Node("MultipleInstancesPolicy", "IgnoreNew"), Node("DisallowStartIfOnBatteries", "false"), Node("StopIfGoingOnBatteries", "false"), Node("StartWhenAvailable", "true"), Node("ExecutionTimeLimit", "PT2H"), Node("Enabled", "true") }),
@@ -61,7 +61,9 @@ internal static class BackupTaskRegistration
             store.RevokeScheduledBackup();
             settings.Save(config);
             if (File.Exists(jobFile)) File.Delete(jobFile);
-            await Schtasks("/Delete", "/TN", name, "/F");
+            // A task that was never registered makes /Delete exit nonzero. The settings are saved
+            // by then, and with the grant revoked and the job file gone a leftover task does nothing.
+            try { await Schtasks("/Delete", "/TN", name, "/F"); } catch (IOException) { }
             return;
         }
         var executable = Environment.ProcessPath ?? throw new InvalidOperationException("Application executable is unavailable.");

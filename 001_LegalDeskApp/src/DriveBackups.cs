@@ -114,7 +114,7 @@ public sealed class DriveBackupCoordinator : IDisposable
         // A zero timeout fails at once instead of queueing behind a running operation.
         if (!await gate.WaitAsync(0, lifetime.Token))
             throw new InvalidOperationException("A backup or recovery operation is already in progress.");
-        string? plain = null;
+        string? plain = null, unsaved = null;
         FileStream? operationLock = null;
         try
         {
@@ -136,6 +136,9 @@ public sealed class DriveBackupCoordinator : IDisposable
             {
                 var id = Guid.NewGuid().ToString();
                 var encrypted = Path.Combine(settings.DirectoryPath, "pending-" + id + ".ngldb");
+                // Until Pending records it, the encrypted file is this run's own and the finally
+                // block removes it, so a failed or cancelled run leaves no orphan archive.
+                unsaved = encrypted;
                 plain = Path.Combine(settings.DirectoryPath, "snapshot-" + id + ".zip");
                 using (var snapshot = store.OpenBackupSnapshot())
                     await Task.Run(() =>
@@ -161,6 +164,7 @@ public sealed class DriveBackupCoordinator : IDisposable
                 // Settings are reloaded before saving so that only Pending changes and other
                 // settings saved meanwhile are kept.
                 settings.Save(settings.Load() with { Pending = pending });
+                unsaved = null;
             }
             // Only the encrypted archive outlives this run. The plain snapshot is never kept
             // across an upload.
@@ -202,9 +206,11 @@ public sealed class DriveBackupCoordinator : IDisposable
         finally
         {
             if (plain is not null && File.Exists(plain)) File.Delete(plain);
+            if (unsaved is not null && File.Exists(unsaved)) File.Delete(unsaved);
             operationLock?.Dispose();
             gate.Release();
             Changed?.Invoke();
+            if (lifetime.IsCancellationRequested) { authorization.Dispose(); provider.Dispose(); }
         }
     }
 
@@ -244,6 +250,7 @@ public sealed class DriveBackupCoordinator : IDisposable
             if (File.Exists(encrypted)) File.Delete(encrypted);
             gate.Release(); Changed?.Invoke();
             operationLock?.Dispose();
+            if (lifetime.IsCancellationRequested) { authorization.Dispose(); provider.Dispose(); }
         }
     }
 
@@ -284,6 +291,7 @@ public sealed class DriveBackupCoordinator : IDisposable
             if (File.Exists(encrypted)) File.Delete(encrypted);
             gate.Release(); Changed?.Invoke();
             operationLock?.Dispose();
+            if (lifetime.IsCancellationRequested) { authorization.Dispose(); provider.Dispose(); }
         }
     }
 
@@ -316,8 +324,8 @@ public sealed class DriveBackupCoordinator : IDisposable
     {
         scheduler.Stop();
         lifetime.Cancel();
-        // A running operation still uses the provider and authorization, so they are disposed only
-        // when no operation holds the gate.
+        // A running operation still uses the provider and authorization, so they are disposed here
+        // only when no operation holds the gate; otherwise that operation's finally disposes them.
         if (!Busy) { authorization.Dispose(); provider.Dispose(); }
     }
 }

@@ -19,10 +19,10 @@ namespace LegalDesk.App;
 public sealed class GoogleVerificationWindow : Window
 {
     /// <summary>
-    /// Caps the whole dialog at 15 minutes. Closing the window also cancels it, which stops any
-    /// pending listener or network call.
+    /// Closing the window cancels it, which stops any pending listener or network call. It has no
+    /// timer of its own, so a dialog left open still lets the next attempt run.
     /// </summary>
-    readonly CancellationTokenSource lifetime = new(TimeSpan.FromMinutes(15));
+    readonly CancellationTokenSource lifetime = new();
     readonly GoogleOnboardingClient client = new();
     public JsonElement Proof { get; private set; }
     public string Secret { get; private set; } = "";
@@ -45,7 +45,7 @@ public sealed class GoogleVerificationWindow : Window
         verify.Click += async (_, _) => {
             verify.IsEnabled = false; status.Text = "Opening secure Google verification in your browser…";
             // The timeout text appears only when the 10-minute limit for one attempt fires. If the
-            // window's own lifetime was cancelled, the status is left unchanged.
+            // window was closed, the status is left unchanged.
             try { Secret = ReadSecret(directory); Proof = await VerifyAsync(device, Secret, lifetime.Token); DialogResult = true; }
             catch (OperationCanceledException) { if (!lifetime.IsCancellationRequested) status.Text = "Google verification timed out. Retry when you are ready."; }
             catch (Exception cause) { status.Text = "Google verification did not complete. " + cause.Message; }
@@ -66,7 +66,7 @@ public sealed class GoogleVerificationWindow : Window
         File.WriteAllBytes(path + ".tmp", ProtectedData.Protect(Encoding.UTF8.GetBytes(created), null, DataProtectionScope.CurrentUser)); File.Move(path + ".tmp", path); return created;
     }
     async Task<JsonElement> VerifyAsync(string device, string secret, CancellationToken cancellation) {
-        // Each attempt gets 10 minutes, nested inside the dialog's 15-minute lifetime.
+        // Each attempt gets 10 minutes, and closing the dialog ends it sooner.
         using var source = CancellationTokenSource.CreateLinkedTokenSource(cancellation); source.CancelAfter(TimeSpan.FromMinutes(10)); var token = source.Token;
         // Port 0 lets the OS choose a free port, and that port goes into the redirect address.
         using var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port;

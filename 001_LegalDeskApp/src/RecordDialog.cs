@@ -144,7 +144,7 @@ public sealed class RecordDialog : Window
                     ? day
                     : record is null && field.Required ? DateTime.Today : (DateTime?)null;
                 picker.IsEnabled = !readOnly;
-                inputs[field.Key] = () => picker.SelectedDate?.ToString("yyyy-MM-dd") ?? "";
+                inputs[field.Key] = () => picker.SelectedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
                 form.Children.Add(picker);
             }
             else if (suggestions is not null)

@@ -66,6 +66,10 @@ internal sealed class RecordSearchFilters : StackPanel
         };
         Children.Add(popup);
         filterButton.Click += (_, _) => popup.IsOpen = !popup.IsOpen;
+        // While the popup is open, a press on the button only light-dismisses it; otherwise the
+        // same click would toggle it open again and the button could never close it.
+        popup.Opened += (_, _) => filterButton.IsHitTestVisible = false;
+        popup.Closed += (_, _) => filterButton.IsHitTestVisible = true;
         popup.PreviewKeyDown += (_, e) =>
         {
             if (e.Key != Key.Escape) return;
@@ -219,9 +223,12 @@ internal sealed class RecordSearchFilters : StackPanel
     {
         if (sortKey is null) return;
         // Preserve each source value's natural category: numeric/date cells compare
-        // as typed values, and only mixed non-comparable cells fall back to text.
+        // as typed values, date text in the formats the date filter reads compares as dates,
+        // and only mixed non-comparable cells fall back to text.
         var comparer = Comparer<object?>.Create((left, right) =>
-            left is IComparable comparable && right?.GetType() == left.GetType() ? comparable.CompareTo(right)
+            DateOnly.TryParseExact(Convert.ToString(left), ["dd-MM-yyyy", "yyyy-MM-dd"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var leftDay)
+            && DateOnly.TryParseExact(Convert.ToString(right), ["dd-MM-yyyy", "yyyy-MM-dd"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var rightDay) ? leftDay.CompareTo(rightDay)
+            : left is IComparable comparable && right?.GetType() == left.GetType() ? comparable.CompareTo(right)
             : StringComparer.CurrentCultureIgnoreCase.Compare(Convert.ToString(left), Convert.ToString(right)));
         // LINQ ordering is stable, so rows with equal keys keep their filtered order.
         MatchingRows = (descending

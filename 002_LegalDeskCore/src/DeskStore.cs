@@ -822,7 +822,7 @@ PRAGMA user_version=1;
     {
         var access = GetModuleAccess();
         // Amounts are in hundredths. Outstanding is the sum of all invoices minus all payments.
-        var values = Query("SELECT (SELECT COUNT(*) FROM clients) AS Clients,\r\n(SELECT COUNT(*) FROM cases WHERE status NOT IN ('Closed','Archived')) AS Active_cases,\r\n(SELECT COUNT(*) FROM hearings WHERE date>=@today) AS Upcoming_hearings,\r\n(SELECT COUNT(*) FROM tasks WHERE due_date<@today AND status<>'Done') AS Overdue_tasks,\r\n(SELECT COALESCE(SUM(amount),0) FROM invoices)-(SELECT COALESCE(SUM(amount),0) FROM payments) AS Outstanding_INR,\r\n(SELECT COALESCE(SUM(amount),0) FROM payments) AS Received_INR,\r\n(SELECT COALESCE(SUM(amount),0) FROM expenses) AS Expenses_INR", new() { ["today"] = DateTime.Today.ToString("yyyy-MM-dd") })[0];
+        var values = Query("SELECT (SELECT COUNT(*) FROM clients) AS Clients,\r\n(SELECT COUNT(*) FROM cases WHERE status NOT IN ('Closed','Archived')) AS Active_cases,\r\n(SELECT COUNT(*) FROM hearings WHERE date>=@today) AS Upcoming_hearings,\r\n(SELECT COUNT(*) FROM tasks WHERE due_date<@today AND status<>'Done') AS Overdue_tasks,\r\n(SELECT COALESCE(SUM(amount),0) FROM invoices)-(SELECT COALESCE(SUM(amount),0) FROM payments) AS Outstanding_INR,\r\n(SELECT COALESCE(SUM(amount),0) FROM payments) AS Received_INR,\r\n(SELECT COALESCE(SUM(amount),0) FROM expenses) AS Expenses_INR", new() { ["today"] = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) })[0];
         foreach (var (result, module) in new[]
         {
             ("Clients", "clients"), ("Active_cases", "cases"), ("Upcoming_hearings", "hearings"), ("Overdue_tasks", "tasks"),
