@@ -242,7 +242,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
             await coordinator.RestoreAsync(backup, key.Password.Trim(), password.Password,
                 inspection => MessageBox.Show(Window.GetWindow(this),
                     $"Replace this host's records with the backup from {inspection.Manifest.CreatedAt:u}?\n\n" +
-                    $"Firm: {inspection.Manifest.FirmName}\nClients: {inspection.Clients}, cases: " +
+                    $"Firm: {inspection.Manifest.FirmName}\nClients: {inspection.Clients}, active cases: " +
                     $"{inspection.Cases}, documents: {inspection.Documents}\n\nA safety copy is retained. Other " +
                     "restored accounts remain disabled until reviewed and reset. Network mode becomes Local. Sign in " +
                     "again with your new Owner password. The license is not extended by recovery.",

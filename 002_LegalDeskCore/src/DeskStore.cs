@@ -209,7 +209,7 @@ public sealed class DeskStore : IDeskService, IDisposable
             using var temporary = new DeskStore(stage);
             // CountUnchecked skips Require because the temporary store has no signed-in session.
             var clients = temporary.CountUnchecked("clients");
-            var activeCases = temporary.CountUnchecked("cases");
+            var activeCases = Convert.ToInt32(temporary.Scalar("SELECT COUNT(*) FROM cases WHERE status NOT IN ('Closed','Archived')"));
             var documents = temporary.CountUnchecked("documents");
             using var integrity = temporary.db.CreateCommand();
             integrity.CommandText = "PRAGMA integrity_check";
@@ -744,9 +744,10 @@ PRAGMA user_version=1;
         var access = GetModuleAccess();
         using var tx = db.BeginTransaction();
         // Links into a module the user cannot view must keep their stored value. The comparison
-        // uses the string forms of the stored and submitted values.
+        // uses the string forms of the stored and submitted values; a new record has none stored,
+        // which reads "" like a blank link.
         foreach (var field in m.Fields.Where(field => field.Reference is not null && access.GetValueOrDefault(field.Reference) < ModuleAccess.View))
-            if (!Equals(id is null ? null : Convert.ToString(Scalar($"SELECT {field.Key} FROM {module} WHERE id=@id", new() { ["id"] = id }, tx)), Convert.ToString(values[field.Key])))
+            if (!Equals(id is null ? "" : Convert.ToString(Scalar($"SELECT {field.Key} FROM {module} WHERE id=@id", new() { ["id"] = id }, tx)), Convert.ToString(values[field.Key])))
                 throw new UnauthorizedAccessException("You need View permission for the linked " + Catalog.Get(field.Reference!).Title + " module.");
         if (module == "consultations")
         {

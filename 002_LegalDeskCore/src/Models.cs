@@ -149,7 +149,7 @@ internal static class ServerSchema
         var result = Scalar(db, sql);
         // sp_getapplock returns a negative code when refused. GET_LOCK returns 1 when granted, 0
         // when refused and NULL on error. pg_try_advisory_lock returns a boolean.
-        if ((provider == DatabaseProvider.PostgreSql && !Convert.ToBoolean(result)) || (provider == DatabaseProvider.MySql && (result is null || Convert.ToInt32(result) != 1)) || (provider != DatabaseProvider.PostgreSql && provider != DatabaseProvider.MySql && Convert.ToInt32(result) < 0)) throw new InvalidOperationException("This database already has a LegalDesk host. Connect as a staff computer using its pairing file.");
+        if ((provider == DatabaseProvider.PostgreSql && !Convert.ToBoolean(result)) || (provider == DatabaseProvider.MySql && (result is null or DBNull || Convert.ToInt32(result) != 1)) || (provider != DatabaseProvider.PostgreSql && provider != DatabaseProvider.MySql && Convert.ToInt32(result) < 0)) throw new InvalidOperationException("This database already has a LegalDesk host. Connect as a staff computer using its pairing file.");
     }
     /// <summary>
     /// Order: users, settings, each module key, documents, audit. Inspect requires all of them.

@@ -115,6 +115,8 @@ public sealed class UserAndAuditTests
         store.Logout();
         Assert.Throws<InvalidOperationException>(() => store.Login("clerk", StaffPassword));
         store.Login("clerk", "a new password");
+        // Without View on cases, a task may still be added with its optional case link left blank.
+        Assert.True(store.Save("tasks", null, new Dictionary<string, string> { ["title"] = "File reply", ["due_date"] = "2026-12-20", ["status"] = "Pending" }) > 0);
         store.Logout();
         store.Login("owner", Workspace.OwnerPassword);
         store.DisableUser(Id("clerk"));
