@@ -312,11 +312,10 @@ public sealed class OfficeHost : IAsyncDisposable
         app.MapGet("/export/{module}", async (HttpContext http, string module) =>
         {
             var file = Path.Combine(Path.GetTempPath(), "LegalDesk-export-" + Guid.NewGuid().ToString("N") + ".csv");
-            await Operate(http, () => { store.ExportCsv(module, file); return true; });
             // The whole CSV is read into memory so the temp file can be deleted before the
-            // response is sent.
-            try { return Results.File(await File.ReadAllBytesAsync(file), "text/csv"); }
-            finally { File.Delete(file); }
+            // response is sent. A refused or failed export is cleaned up the same way.
+            try { await Operate(http, () => { store.ExportCsv(module, file); return true; }); return Results.File(await File.ReadAllBytesAsync(file), "text/csv"); }
+            finally { if (File.Exists(file)) File.Delete(file); }
         });
         app.MapPost("/export/{module}", async (HttpContext http, string module) =>
         {
@@ -333,7 +332,9 @@ public sealed class OfficeHost : IAsyncDisposable
         app.MapGet("/backup", async (HttpContext http) =>
         {
             var file = Path.Combine(Path.GetTempPath(), "LegalDesk-backup-" + Guid.NewGuid().ToString("N") + ".zip");
-            await Operate(http, () => { store.Backup(file); return true; });
+            // A backup that fails after part of the archive was written leaves nothing behind.
+            try { await Operate(http, () => { store.Backup(file); return true; }); }
+            catch { if (File.Exists(file)) File.Delete(file); throw; }
             // The backup is streamed. The temp file is deleted inside the callback, because the
             // body is written after the handler returns.
             return Results.Stream(async output =>
