@@ -1,13 +1,8 @@
-using System;
 using System.IO;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Text.Json;
-using System.Text;
 using System.Security.Cryptography;
-using System.Text.Json.Serialization;
-using System.Net.Sockets;
 using System.Net.NetworkInformation;
 using LegalDesk.Core;
 using Microsoft.Win32;

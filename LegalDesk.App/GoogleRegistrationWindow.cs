@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;

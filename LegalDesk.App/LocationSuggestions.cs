@@ -1,6 +1,5 @@
 namespace LegalDesk.App;
 using System.Linq;
-using System.Text.Json;
 /// <summary>Bundled India state/city suggestions.</summary>
 public static class LocationSuggestions {
   /// <summary>

@@ -1,9 +1,7 @@
-using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Speech.Recognition;
 using System.Windows;
 using System.Windows.Controls;
-using LegalDesk.Core;
 
 namespace LegalDesk.App;
 

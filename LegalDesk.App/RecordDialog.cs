@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -142,7 +141,7 @@ public sealed class RecordDialog : Window
                 // unparsable stored text leaves the picker empty.
                 picker.SelectedDate = DateTime.TryParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day)
                     ? day
-                    : record is null && field.Required ? DateTime.Today : (DateTime?)null;
+                    : record is null && field.Required ? DateTime.Today : null;
                 picker.IsEnabled = !readOnly;
                 inputs[field.Key] = () => picker.SelectedDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) ?? "";
                 form.Children.Add(picker);

@@ -1,8 +1,3 @@
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Npgsql;
-
 namespace LegalDesk.Core;
 
 public sealed record CloudBackupManifest(int Format, int Schema, string FirmId,

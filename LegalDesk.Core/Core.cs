@@ -1,10 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Net.Mail;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
-using Microsoft.Data.Sqlite;
-
 namespace LegalDesk.Core;
 /// <summary>
 /// Explicit numbers fix each member's integer value, so reordering the members leaves their values

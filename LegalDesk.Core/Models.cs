@@ -1,14 +1,4 @@
-using System.Collections.Concurrent;
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Net.Mail;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Data.Sqlite;
 
 namespace LegalDesk.Core;
 
@@ -144,7 +134,7 @@ internal static class ServerSchema
     private static void AcquireHostLock(System.Data.Common.DbConnection db, DatabaseProvider provider)
     {
         // Each lock is held for the session with a zero wait, so a second host fails at once
-        // instead of queueing. The role lasts only while this connection stays open.
+        // instead of queueing. The lock lasts only while this connection stays open.
         var sql = provider == DatabaseProvider.SqlServer ? "DECLARE @result int; EXEC @result=sp_getapplock @Resource='GalraNoLegalDesk.Host',@LockMode='Exclusive',@LockOwner='Session',@LockTimeout=0; SELECT @result;" : provider == DatabaseProvider.MySql ? "SELECT GET_LOCK(CONCAT('LegalDesk:',DATABASE()),0)" : "SELECT pg_try_advisory_lock(1818518571,hashtext(current_database()))";
         var result = Scalar(db, sql);
         // sp_getapplock returns a negative code when refused. GET_LOCK returns 1 when granted, 0

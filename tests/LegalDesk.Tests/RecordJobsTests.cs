@@ -1,4 +1,3 @@
-using LegalDesk.Core;
 using Xunit;
 
 namespace LegalDesk.Tests;
