@@ -1,10 +1,10 @@
 namespace LegalDesk.Core;
 
-/// <summary>Um arquivo de backup visto no Google Drive — usado pra listagem e retenção.</summary>
-/// <param name="Md5">md5Checksum do Drive — Drive calcula server-side, útil pra verificar integridade.</param>
-/// <param name="BackupId">Prefixo no nome do arquivo.</param>
-/// <param name="FirmTag">TAG da firma no nome do arquivo.</param>
-/// <param name="Verified">Resultado do "Testar arquivo" desse backup.</param>
+/// <summary>A backup file seen in Google Drive, used for listing and retention.</summary>
+/// <param name="Md5">Drive's md5Checksum, computed server-side; useful for checking integrity.</param>
+/// <param name="BackupId">The id that the file name carries after its prefix.</param>
+/// <param name="FirmTag">The firm's tag on the file.</param>
+/// <param name="Verified">Whether "Verify selected backup" has passed for this backup.</param>
 public sealed record DriveBackupFile(
     string Id,
     string Name,
