@@ -923,7 +923,7 @@ PRAGMA user_version=1;
     /// <summary>
     /// A null id list means every row.
     /// </summary>
-    public void ExportCsv(string module, string destination) => ExportCsvCore(module, destination, null!);
+    public void ExportCsv(string module, string destination) => ExportCsvCore(module, destination, null);
     public void ExportCsv(string module, string destination, IReadOnlyCollection<long> recordIds) =>
         ExportCsvCore(module, destination, recordIds ?? throw new ArgumentNullException(nameof(recordIds)));
     private void ExportCsvCore(string module, string destination, IReadOnlyCollection<long>? recordIds)
@@ -1624,8 +1624,7 @@ PRAGMA user_version=2;
         // Saves the secret before sending it, so the file and the server hold the same secret even
         // when the request fails.
         WriteRegistration(registration);
-        var endpoint = "registrations";
-        var data = await RegistrationRequest("POST", endpoint, new { device = DeviceCode, credentialSecret = registration.Secret, profile, consent = true }, cancellation);
+        var data = await RegistrationRequest("POST", "registrations", new { device = DeviceCode, credentialSecret = registration.Secret, profile, consent = true }, cancellation);
         WriteRegistration(registration with { RegistrationId = data.GetProperty("id").GetString(), Status = data.GetProperty("status").GetString() ?? "PENDING" });
     }
     public async Task<Uri> BeginYearlyPaymentAsync(CancellationToken cancellation = default)

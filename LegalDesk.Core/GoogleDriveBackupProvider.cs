@@ -80,7 +80,7 @@ public sealed class GoogleDriveBackupProvider:IDisposable
         return document.RootElement.Clone();
     }
 
-    private static DriveBackupFile FileInfo(JsonElement row)
+    private static DriveBackupFile BackupFile(JsonElement row)
     {
         var properties=row.TryGetProperty("appProperties",out var value)?value:default;
         // A missing appProperties object or key yields "", so verified is true only for an
@@ -100,7 +100,7 @@ public sealed class GoogleDriveBackupProvider:IDisposable
     public async Task<IReadOnlyList<DriveBackupFile>> ListAsync(string firmId,CancellationToken cancellation=default)
     {
         var query="trashed=false and appProperties has { key='kind' and value='legaldesk-encrypted-v2' } and appProperties has { key='firmTag' and value='"+FirmTag(firmId)+"' }";
-        var fields="nextPageToken,files(id,name,size,createdTime,md5Checksum,appProperties)";
+        var fields="nextPageToken,files("+Fields+")";
         var files=new List<DriveBackupFile>();
         string? page=null;
         // At 100 pages of 100 files, the listing covers up to 10,000 backups before giving up.
@@ -110,7 +110,7 @@ public sealed class GoogleDriveBackupProvider:IDisposable
             using var response=await Send(()=>new HttpRequestMessage(HttpMethod.Get,url),cancellation);
             var document=await Json(response,cancellation);
             foreach(var row in document.GetProperty("files").EnumerateArray())
-                if(row.TryGetProperty("size",out _)&&row.TryGetProperty("md5Checksum",out _))files.Add(FileInfo(row));
+                if(row.TryGetProperty("size",out _)&&row.TryGetProperty("md5Checksum",out _))files.Add(BackupFile(row));
             page=document.TryGetProperty("nextPageToken",out var next)?next.GetString():null;
             if(page==null)return files.OrderByDescending(file=>file.CreatedAt).ToArray();
         }
@@ -146,7 +146,7 @@ public sealed class GoogleDriveBackupProvider:IDisposable
             if(probe.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.Gone){saveSession(null);return await UploadAsync(encrypted,firmId,backupId,null,saveSession,cancellation);}
             if(probe.IsSuccessStatusCode)
             {
-                var uploaded=FileInfo(await Json(probe,cancellation));saveSession(null);return await VerifyAndMark(uploaded,encrypted,cancellation);
+                var uploaded=BackupFile(await Json(probe,cancellation));saveSession(null);return await VerifyAndMark(uploaded,encrypted,cancellation);
             }
             offset=Offset(probe);
         }
@@ -170,7 +170,7 @@ public sealed class GoogleDriveBackupProvider:IDisposable
             if(response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.Gone){saveSession(null);throw new IOException("The resumable upload expired. Retry Backup Now to start a fresh upload of the preserved encrypted snapshot.");}
             if(response.IsSuccessStatusCode)
             {
-                var uploaded=FileInfo(await Json(response,cancellation));saveSession(null);return await VerifyAndMark(uploaded,encrypted,cancellation);
+                var uploaded=BackupFile(await Json(response,cancellation));saveSession(null);return await VerifyAndMark(uploaded,encrypted,cancellation);
             }
             offset=Offset(response);
             // The offset must move forward on every round, or the loop could resend the same chunk
@@ -205,7 +205,7 @@ public sealed class GoogleDriveBackupProvider:IDisposable
         if(file.Size!=stream.Length||!string.Equals(file.Md5,md5,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Drive upload checksum or size did not match. Backup is not marked verified.");
         // Only the verified key is sent, and the response returns the updated metadata.
         using var update=await Send(()=>new HttpRequestMessage(HttpMethod.Patch,"https://www.googleapis.com/drive/v3/files/"+Id(file.Id)+"?fields="+Uri.EscapeDataString(Fields)){Content=JsonContent.Create(new{appProperties=new{verified="1"}})},cancellation);
-        return FileInfo(await Json(update,cancellation));
+        return BackupFile(await Json(update,cancellation));
     }
 
     public async Task DownloadAsync(DriveBackupFile file,string destination,CancellationToken cancellation=default)

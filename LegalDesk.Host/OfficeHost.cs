@@ -131,7 +131,7 @@ public sealed class OfficeHost : IAsyncDisposable
                 }
                 // A DeskStore has one current-user slot. Apply the authenticated office user only
                 // inside the serialized store boundary, then restore the staff member's own session.
-                var outcome = await dispatch(() =>
+                return await dispatch(() =>
                 {
                     // The host staff member's own session is saved and restored in finally, even
                     // when the action throws.
@@ -155,7 +155,6 @@ public sealed class OfficeHost : IAsyncDisposable
                     }
                     finally { store.ResumeSession(staff, UserAccessKind.Local); }
                 });
-                return outcome;
             }
             finally { gate.Release(); }
         }
@@ -219,7 +218,7 @@ public sealed class OfficeHost : IAsyncDisposable
                     throw new UnauthorizedAccessException("Too many login attempts. Wait five minutes.");
                 try
                 {
-                    var session = ((Session actor, string Revision))(await dispatch(() => {
+                    var session = ((Session Actor, string Revision))(await dispatch(() => {
                         // The staff session is restored afterwards, whatever the login call did to
                         // the shared current-user slot.
                         var staff = store.Current; try {
@@ -236,8 +235,8 @@ public sealed class OfficeHost : IAsyncDisposable
                     var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=')
                         .Replace('+', '-').Replace('/', '_');
                     sessions[Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token)))] =
-                        (session.actor, DateTime.UtcNow.AddHours(12), session.Revision);
-                    return Results.Json(new { session = session.actor, token });
+                        (session.Actor, DateTime.UtcNow.AddHours(12), session.Revision);
+                    return Results.Json(new { session = session.Actor, token });
                 }
                 catch (InvalidOperationException)
                 {
