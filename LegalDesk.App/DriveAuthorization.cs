@@ -45,7 +45,7 @@ public sealed class DriveAuthorization(DriveSettingsStore settings) : IDisposabl
         var state = GoogleOnboardingClient.Base64Url(RandomNumberGenerator.GetBytes(32));
         // code_challenge is the base64url of SHA-256 over the ASCII verifier. 32 random bytes give
         // a 43-character verifier.
-        var query = new Dictionary<string,string>{["client_id"]=config.ClientId,["redirect_uri"]=redirect,["response_type"]="code",["scope"]="openid email https://www.googleapis.com/auth/drive.appdata",
+        var query = new Dictionary<string,string>{["client_id"]=config.ClientId,["redirect_uri"]=redirect,["response_type"]="code",["scope"]="openid email "+DriveScope,
             ["state"]=state,["code_challenge"]=GoogleOnboardingClient.Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))),["code_challenge_method"]="S256",["access_type"]="offline",["prompt"]="consent select_account",["login_hint"]=owner.Email};
         Process.Start(new ProcessStartInfo("https://accounts.google.com/o/oauth2/v2/auth?" + string.Join("&", query.Select(pair=>$"{Uri.EscapeDataString(pair.Key)}={Uri.EscapeDataString(pair.Value)}"))){UseShellExecute=true});
         var code = await ReceiveCode(listener, state, authorizationCancellation);

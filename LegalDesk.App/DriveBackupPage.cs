@@ -79,7 +79,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
         // Creates the filter control with no rows so it exists before the first history load.
         PopulateHistory([]);
         PasswordBox key = new(), password = new(), confirm = new();
-        void Requirements()
+        void RequirePrimaryOwner()
         {
             GoogleOwner? owner = store.PrimaryOwner;
             // The signed-in username must equal the Primary Owner's email. No Primary Owner at all
@@ -89,7 +89,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
         }
         void RequireConsent()
         {
-            Requirements();
+            RequirePrimaryOwner();
             if (consent.IsChecked != true)
                 throw new ArgumentException("Confirm the external encrypted-backup and retention consent first.");
         }
@@ -104,7 +104,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
                 foreach (Button b in actions) b.IsEnabled = false;
                 // Checked again at click time because sign-in state can change after the page is
                 // built.
-                try { Requirements(); await action(); }
+                try { RequirePrimaryOwner(); await action(); }
                 catch (Exception ex) { status.Text = ex.Message; }
                 finally { foreach (Button b in actions) b.IsEnabled = true; }
             };
@@ -112,7 +112,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
         }
         Action("Import Google Desktop OAuth JSON", () =>
         {
-            Requirements();
+            RequirePrimaryOwner();
             OpenFileDialog dialog = new() { Filter = "Google Desktop OAuth JSON|*.json" };
             if (dialog.ShowDialog() == true)
             {
@@ -130,7 +130,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
         });
         Action("Manage portable recovery key", () =>
         {
-            Requirements();
+            RequirePrimaryOwner();
             DriveSettings current = settings.Load();
             Window dialog = new() { Title = "Portable recovery key", Width = 620, Height = 560,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
@@ -193,7 +193,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
         });
         Action("Refresh backup history", async () =>
         {
-            Requirements();
+            RequirePrimaryOwner();
             PopulateHistory(await coordinator.HistoryAsync(lifetime.Token));
             status.Text = history.Items.Count == 0
                 ? "No verified backup was found for this firm/account. Existing local records were not changed."
@@ -203,7 +203,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
         // confirming.
         if (store.RecoveryPending) Action("Continue without backup restore", () =>
         {
-            Requirements();
+            RequirePrimaryOwner();
             if (MessageBox.Show(Window.GetWindow(this),
                 "This replacement host currently has no restored case/document history. Continue without restoring? " +
                 "This does not download firm records from the registration server. Previous backups are retained; " +
@@ -259,7 +259,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
         });
         Action("Disconnect Drive", async () =>
         {
-            Requirements();
+            RequirePrimaryOwner();
             await coordinator.Authorization.DisconnectAsync(lifetime.Token);
             status.Text = "Drive disconnected and automatic backups disabled. Existing encrypted backups and your recovery method were retained.";
             account.Text = "Drive disconnected";
@@ -289,7 +289,7 @@ public sealed class DriveBackupPage : StackPanel, IDisposable
     public void Dispose()
     {
         // Cancels in-flight operations that were given the lifetime token once the page is gone.
-        this.lifetime.Cancel();
-        this.coordinator.Changed -= refresh;
+        lifetime.Cancel();
+        coordinator.Changed -= refresh;
     }
 }

@@ -58,7 +58,7 @@ public sealed class DriveBackupCoordinator : IDisposable
             DispatcherPriority.ApplicationIdle, new Action(async () => await CheckScheduleAsync()));
     }
 
-    private void PrimaryOwner()
+    private void RequirePrimaryOwner()
     {
         var owner = store.PrimaryOwner ?? throw new InvalidOperationException(
             "Complete Google-verified firm registration before connecting Drive.");
@@ -110,7 +110,7 @@ public sealed class DriveBackupCoordinator : IDisposable
 
     public async Task BackupNowAsync()
     {
-        PrimaryOwner();
+        RequirePrimaryOwner();
         // A zero timeout fails at once instead of queueing behind a running operation.
         if (!await gate.WaitAsync(0, lifetime.Token))
             throw new InvalidOperationException("A backup or recovery operation is already in progress.");
@@ -217,7 +217,7 @@ public sealed class DriveBackupCoordinator : IDisposable
     public async Task<IReadOnlyList<DriveBackupFile>> HistoryAsync(
         CancellationToken cancellation)
     {
-        PrimaryOwner();
+        RequirePrimaryOwner();
         return (await provider.ListAsync(store.Registration.RegistrationId, cancellation))
             .Where(file => file.Verified).ToArray();
     }
@@ -225,7 +225,7 @@ public sealed class DriveBackupCoordinator : IDisposable
     public async Task<CloudBackupInspection> VerifyAsync(DriveBackupFile file,
         string recoveryKey, CancellationToken cancellation)
     {
-        PrimaryOwner();
+        RequirePrimaryOwner();
         if (!await gate.WaitAsync(0, cancellation))
             throw new InvalidOperationException("Another backup operation is in progress.");
         var encrypted = Path.Combine(settings.DirectoryPath, "verify-" + Guid.NewGuid() + ".ngldb");
@@ -260,7 +260,7 @@ public sealed class DriveBackupCoordinator : IDisposable
         string newPassword, Func<CloudBackupInspection, bool> confirm,
         Func<Task> stopOffice, CancellationToken cancellation)
     {
-        PrimaryOwner();
+        RequirePrimaryOwner();
         // The new password is validated before any download, so a bad one costs no transfer.
         PasswordRules.Validate(newPassword);
         if (!await gate.WaitAsync(0, cancellation))

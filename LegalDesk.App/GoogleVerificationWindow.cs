@@ -71,8 +71,8 @@ public sealed class GoogleVerificationWindow : Window
         // Port 0 lets the OS choose a free port, and that port goes into the redirect address.
         using var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start(); var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         // Sent to StartAsync and later passed back as codeVerifier on redeem.
-        var state = GoogleOnboardingClient.Base64Url(RandomNumberGenerator.GetBytes(32));
-        var flow = await client.StartAsync(device, secret, state, $"http://127.0.0.1:{port}/legaldesk-google-callback/", token);
+        var verifier = GoogleOnboardingClient.Base64Url(RandomNumberGenerator.GetBytes(32));
+        var flow = await client.StartAsync(device, secret, verifier, $"http://127.0.0.1:{port}/legaldesk-google-callback/", token);
         Process.Start(new ProcessStartInfo(flow.AuthorizationUrl) { UseShellExecute = true });
         while (true) {
             using TcpClient tcp = await listener.AcceptTcpClientAsync(token);
@@ -87,7 +87,7 @@ public sealed class GoogleVerificationWindow : Window
                 while (true) { if (await stream.ReadAsync(buffer, requestCancellation.Token) == 0) break; bytes.Add(buffer[0]); if (bytes.Count >= 4 && bytes[^4] == 13 && bytes[^3] == 10 && bytes[^2] == 13 && bytes[^1] == 10) break; if (bytes.Count >= 8192) break; }
             } catch (OperationCanceledException) when (!token.IsCancellationRequested) { continue; }
             var requestLine = Encoding.ASCII.GetString(bytes.ToArray()).Split("\r\n")[0].Split(' ');
-            string? code = null; var loopback = false;
+            string? code = null; var accepted = false;
             // The fixed host only lets Uri parse the path and query taken from the request line.
             if (requestLine.Length == 3 && requestLine[0] == "GET" && Uri.TryCreate("http://127.0.0.1" + requestLine[1], UriKind.Absolute, out var request) && request.AbsolutePath == "/legaldesk-google-callback/") {
                 var pairs = request.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries).Select(v => v.Split('=', 2)).Where(v => v.Length == 2).ToArray();
@@ -96,15 +96,15 @@ public sealed class GoogleVerificationWindow : Window
                 if (pairs.Length == 2 && pairs.Count(v => v[0] == "state") == 1 && pairs.Count(v => v[0] == "code") == 1) {
                     // Accepted only when state matches the flow's and code is exactly 43 base64url
                     // characters.
-                    code = Uri.UnescapeDataString(pairs.Single(v => v[0] == "code")[1]); loopback = Uri.UnescapeDataString(pairs.Single(v => v[0] == "state")[1]) == flow.State && Regex.IsMatch(code, "^[A-Za-z0-9_-]{43}$");
+                    code = Uri.UnescapeDataString(pairs.Single(v => v[0] == "code")[1]); accepted = Uri.UnescapeDataString(pairs.Single(v => v[0] == "state")[1]) == flow.State && Regex.IsMatch(code, "^[A-Za-z0-9_-]{43}$");
                 }
             }
-            var body = Encoding.UTF8.GetBytes(loopback ? "Google verification received. Return to LegalDesk to finish firm registration." : "Invalid verification response. Return to LegalDesk and retry.");
-            var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {(loopback ? "200 OK" : "400 Bad Request")}\r\nContent-Type: text/plain; charset=utf-8\r\nCache-Control: no-store\r\nContent-Security-Policy: default-src 'none'\r\nConnection: close\r\nContent-Length: {body.Length}\r\n\r\n");
+            var body = Encoding.UTF8.GetBytes(accepted ? "Google verification received. Return to LegalDesk to finish firm registration." : "Invalid verification response. Return to LegalDesk and retry.");
+            var head = Encoding.ASCII.GetBytes($"HTTP/1.1 {(accepted ? "200 OK" : "400 Bad Request")}\r\nContent-Type: text/plain; charset=utf-8\r\nCache-Control: no-store\r\nContent-Security-Policy: default-src 'none'\r\nConnection: close\r\nContent-Length: {body.Length}\r\n\r\n");
             await stream.WriteAsync(head, token); await stream.WriteAsync(body, token);
-            if (!loopback) continue;
+            if (!accepted) continue;
             // Redeems only after the browser has its reply, so a failure here shows in the window.
-            var complete = await client.RequestAsync($"onboarding/google/flows/{flow.FlowId}/redeem", new { code, state = flow.State, codeVerifier = state, firmBootstrapSecret = secret }, token);
+            var complete = await client.RequestAsync($"onboarding/google/flows/{flow.FlowId}/redeem", new { code, state = flow.State, codeVerifier = verifier, firmBootstrapSecret = secret }, token);
             // Cloned so the proof outlives the parsed response.
             return complete.GetProperty("proof").Clone();
         }

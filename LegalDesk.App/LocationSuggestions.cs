@@ -32,5 +32,5 @@ public static class LocationSuggestions {
   /// state throws on Trim. A match returns the stored array itself, so callers must not write to
   /// it.
   /// </summary>
-  public static string[] ForState(string state)=>Cities.TryGetValue(state.Trim(),out var c)?c:System.Array.Empty<string>();
+  public static string[] ForState(string state)=>Cities.TryGetValue(state.Trim(),out var cities)?cities:System.Array.Empty<string>();
 }

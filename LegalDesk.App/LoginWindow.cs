@@ -33,6 +33,6 @@ public sealed class LoginWindow:Window{public LoginWindow(IDeskService store){
   forgot.Click+=(_,_)=>{if(store is not DeskStore recoveryStore){error.Text="Reset the Primary Owner password on the firm host computer. Staff should contact the firm administrator.";return;}
    // After a reset, the username is prefilled and the old password cleared so it cannot be
    // resubmitted.
-   var r=new PasswordRecoveryWindow(recoveryStore){Owner=this};if(r.ShowDialog()==true){user.Text=r.RecoveredEmail;password.Clear();error.Text="Password reset successfully. Sign in using your new offline password.";}};}
+   var recovery=new PasswordRecoveryWindow(recoveryStore){Owner=this};if(recovery.ShowDialog()==true){user.Text=recovery.RecoveredEmail;password.Clear();error.Text="Password reset successfully. Sign in using your new offline password.";}};}
  root.Children.Add(new TextBlock{Text="Firm data stays on this computer. Keep a secure backup and retain your owner credentials.",FontSize=12,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,18,0,0)});
 }}

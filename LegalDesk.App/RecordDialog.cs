@@ -94,11 +94,11 @@ public sealed class RecordDialog : Window
         {
             // A new case number is assigned on save. It gets no entry in inputs, so it is never
             // sent and never checked as required.
-            var takenNumber = module.Key=="cases" && field.Key=="number" && record is null && !readOnly;
-            form.Children.Add(new TextBlock { Text=field.Label + (field.Required && !takenNumber && !readOnly ? " *" : ""), FontWeight=FontWeights.SemiBold });
+            var autoNumber = module.Key=="cases" && field.Key=="number" && record is null && !readOnly;
+            form.Children.Add(new TextBlock { Text=field.Label + (field.Required && !autoNumber && !readOnly ? " *" : ""), FontWeight=FontWeights.SemiBold });
             object? stored = record?.GetValueOrDefault(field.Key);
             var text = Convert.ToString(stored, CultureInfo.InvariantCulture) ?? "";
-            if (takenNumber)
+            if (autoNumber)
             {
                 form.Children.Add(new TextBox { Text="Assigned automatically when saved", IsReadOnly=true, IsTabStop=false });
                 continue;

@@ -85,10 +85,6 @@ internal sealed class RecordSearchFilters : StackPanel
         dateError = new TextBlock { Foreground = Brushes.Firebrick }; AutomationProperties.SetName(dateField, "Date field");
         AutomationProperties.SetName(from, "Date from");
         AutomationProperties.SetName(to, "Date to");
-        updating = false;
-        page = 0;
-        sortKey = null;
-        descending = false;
         pager = new WrapPanel();
         previous = new Button { Content = "Previous page" };
         next = new Button { Content = "Next page" };
@@ -143,7 +139,7 @@ internal sealed class RecordSearchFilters : StackPanel
             value.ItemsSource = new[] { new Option("All values", null) };
             value.SelectedIndex = 0;
             // One handler instance is created on the first pass and shared by every value box.
-            value.SelectionChanged += screenValues ??= (_, _) => ApplyFilters();
+            value.SelectionChanged += valueChanged ??= (_, _) => ApplyFilters();
         }
         if (dateCategories.Length > 0)
         {
@@ -170,14 +166,14 @@ internal sealed class RecordSearchFilters : StackPanel
             from.SelectedDate = null;
             to.SelectedDate = null;
             foreach (var filter in filters)
-                filter.Item1.SelectedIndex = 0;
+                filter.Category.SelectedIndex = 0;
         };
         filterPanel.Children.Add(clear);
         var done = new Button { Content = "Done" };
         done.Click += (_, _) => { popup.IsOpen = false; filterButton.Focus(); };
         filterPanel.Children.Add(done);
-        // With no filter rows, the default tuple's null Item1 means nothing is focused.
-        popup.Opened += (_, _) => filters.FirstOrDefault().Item1?.Focus();
+        // With no filter rows, the default tuple's null Category means nothing is focused.
+        popup.Opened += (_, _) => filters.FirstOrDefault().Category?.Focus();
         debounce = new() { Interval = TimeSpan.FromMilliseconds(250) };
         debounce.Tick += (_, _) => { debounce.Stop(); ApplyFilters(); };
         // Each keystroke restarts the 250 ms timer, so filtering runs once after typing pauses.
@@ -208,13 +204,13 @@ internal sealed class RecordSearchFilters : StackPanel
     private readonly TextBlock dateError;
     private readonly TextBlock count;
     private readonly TextBox search;
-    private readonly List<(ComboBox, ComboBox)> filters;
+    private readonly List<(ComboBox Category, ComboBox Value)> filters;
     private readonly Category[] categories;
     private readonly ComboBox dateField;
     private readonly DispatcherTimer debounce;
     private readonly Action commit;
     internal void CommitFilters() => commit();
-    private readonly SelectionChangedEventHandler? screenValues;
+    private readonly SelectionChangedEventHandler? valueChanged;
 
     private void SortMatches()
     {
@@ -276,7 +272,7 @@ internal sealed class RecordSearchFilters : StackPanel
         }
 
         var query = search.Text.Trim();
-        var active = filters.Select(filter => (category: filter.Item1.SelectedItem as Category, selectedValue: (filter.Item2.SelectedItem as Option)?.Value)).ToArray();
+        var active = filters.Select(filter => (category: filter.Category.SelectedItem as Category, selectedValue: (filter.Value.SelectedItem as Option)?.Value)).ToArray();
 
         // Search is a case-insensitive substring match across every category column. Columns
         // without a key are never searched.
@@ -313,7 +309,7 @@ internal sealed class RecordSearchFilters : StackPanel
         for (var i = 0; i < filters.Count; i++)
         {
             (var category, var selectedValue) = active[i];
-            var values = filters[i].Item2;
+            var values = filters[i].Value;
             var choices = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (category?.Key is { Length: > 0 } categoryKey)
                 foreach (var row in filteredRows)
